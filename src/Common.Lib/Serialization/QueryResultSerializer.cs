@@ -123,13 +123,12 @@ namespace Common.Lib.Serialization
 
         public void AddEntity(Entity entity, bool includeChildren)
         {
-            AllEntitiesCodesById.Add(entity.Id, AllEntitiesCounter++);
-
             if (!MainNodes.ContainsKey(entity.TypeName))
                 MainNodes.Add(entity.TypeName, new Dictionary<Guid, List<string>>());
 
             if (!MainNodes[entity.TypeName].ContainsKey(entity.Id))
             {
+                AllEntitiesCodesById.Add(entity.Id, AllEntitiesCounter++);
                 MainNodes[entity.TypeName].Add(entity.Id, new List<string>());
                 entity.Serialize(this, includeChildren);
             }
@@ -237,8 +236,8 @@ namespace Common.Lib.Serialization
         {
             foreach (var wildcard in Wildcards)
             {
+                if (value.Contains(WildcardsJs[wildcard.Key])) value = value.Replace(WildcardsJs[wildcard.Key], wildcard.Key);
                 if (value.Contains(wildcard.Value)) value = value.Replace(wildcard.Value, wildcard.Key);
-                else if (value.Contains(WildcardsJs[wildcard.Key])) value = value.Replace(WildcardsJs[wildcard.Key], wildcard.Key);
             }
 
             return value;
@@ -370,6 +369,8 @@ namespace Common.Lib.Serialization
                             {
                                 AddEntity((Entity)item, includeChildren);
                             }
+                            else if (item is ReferencedImageData)
+                                AddReferencedImageData((ReferencedImageData)item);
                         }
                     }
                 }

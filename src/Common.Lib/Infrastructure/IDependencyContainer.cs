@@ -1,0 +1,6 @@
+namespace Common.Lib.Infrastructure
+{
+    public interface IDependencyContainer
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Common.Lib.Infrastructure
+{
+    public class ReferencedImage
+    {
+        public string Id { get; set; } = string.Empty;
+    }
+}

@@ -17,9 +17,9 @@ namespace Common.Lib.Infrastructure.ActionsResults
         /*types whose entities are sent with their children*/
         public HashSet<string> IncludeChildrenTypes { get; set; } = new HashSet<string>();
 
-        public bool TypeIncludeChildren(string? typeName)
+        public bool TypeIncludeChildren(string typeName)
         {
-            return typeName != null && IncludeChildrenTypes.Contains(typeName);
+            return IncludeChildrenTypes.Contains(typeName);
         }
     }
 

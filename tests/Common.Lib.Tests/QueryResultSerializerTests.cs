@@ -72,19 +72,22 @@ namespace Common.Lib.Tests
             var result = new QueryResult<List<Person>> { IsSuccess = true, Value = new List<Person> { ann, cid } };
             result.IncludeChildrenTypes.Add(ann.TypeName);
 
-            var list = Read<List<Person>>(Send(result)).Value!;
+            var text = Send(result);
+            var list = Read<List<Person>>(text).Value!;
 
             Assert.Equal(new[] { "Ann", "Bob", "Cid" }, list.Select(x => x.Name));
             Assert.Equal(new[] { list[1], list[2] }, list[0].Children);
             Assert.Same(list[2], list[0].Mentor);
             Assert.Same(list[0], list[1].Parent);
             Assert.Empty(list[1].Children);
+            var untyped = new QueryResultSerializer().DeserializeQueryResult(text).MultiResultEntities[ann.TypeName].Cast<Person>().ToList();
+            Assert.Equal(new[] { untyped[1], untyped[2] }, untyped[0].Children);
         }
 
         [Fact]
         public void ReadsSeveralEntityTypes()
         {
-            var result = new QueryResult { IsSuccess = true };
+            var result = new QueryResult { IsSuccess = true, AvailablePages = 2 };
             result.MultiResultEntities.Add(typeof(Person).FullName!, new List<Person> { Ann() });
             result.MultiResultEntities.Add(typeof(Tag).FullName!, new List<Tag> { new Tag { Label = "red" } });
             var text = Send(result);
@@ -92,10 +95,12 @@ namespace Common.Lib.Tests
             var untyped = new QueryResultSerializer().DeserializeQueryResult(text);
             Assert.Equal("Ann", ((Person)untyped.MultiResultEntities[typeof(Person).FullName!][0]!).Name);
             Assert.Equal("red", ((Tag)untyped.MultiResultEntities[typeof(Tag).FullName!][0]!).Label);
+            Assert.Equal(2, untyped.AvailablePages);
 
             var typed = Read<List<Person>>(text);
             Assert.Equal("Ann", typed.Value!.Single().Name);
             Assert.Equal("red", ((Tag)typed.MultiResultEntities[typeof(Tag).FullName!][0]!).Label);
+            Assert.Equal(2, typed.AvailablePages);
         }
 
         [Fact]
@@ -107,18 +112,19 @@ namespace Common.Lib.Tests
             var list = new List<ReferencedImageData> { new ReferencedImageData { ImageId = "a" }, new ReferencedImageData { ImageId = "b" } };
             var many = Send(new QueryResult { IsSuccess = true, ObjectValue = list });
             Assert.Equal(new[] { "a", "b" }, Read<List<ReferencedImageData>>(many).Value!.Select(x => x.ImageId));
+            Assert.Null(Read<List<ReferencedImageData>>(Send(new QueryResult { IsSuccess = true, ObjectValue = new List<ReferencedImageData>() })).Value);
         }
 
         [Fact]
         public void ReadsResultsWithNoEntitiesAndTheHeader()
         {
-            var failure = Send(new QueryResult { IsSuccess = false, Message = "not found" });
+            var failure = Send(new QueryResult { IsSuccess = false, Message = "not found: {id}|¬" });
             var untypedFailure = new QueryResultSerializer().DeserializeQueryResult(failure);
             Assert.False(untypedFailure.IsSuccess);
-            Assert.Equal("not found", untypedFailure.Message);
+            Assert.Equal("not found: {id}|¬", untypedFailure.Message);
             var typedFailure = Read<List<Person>>(failure);
             Assert.False(typedFailure.IsSuccess);
-            Assert.Equal("not found", typedFailure.Message);
+            Assert.Equal("not found: {id}|¬", typedFailure.Message);
 
             Assert.Empty(Read<List<Person>>(Send(new QueryResult<List<Person>> { IsSuccess = true, Value = new List<Person>() })).Value!);
 
@@ -155,8 +161,8 @@ namespace Common.Lib.Tests
         [Fact]
         public void SeparatorsAndJsWildcardsSurviveTheRoundTrip()
         {
-            var separators = string.Concat(QueryResultSerializer.Wildcards.Keys);
-            var fromJs = new Person { Name = string.Concat(QueryResultSerializer.WildcardsJs.Values) };
+            var separators = string.Concat(QueryResultSerializer.Wildcards.Keys) + "{|}";
+            var fromJs = new Person { Name = string.Concat(separators.Select(x => QueryResultSerializer.WildcardsJs[x.ToString()])) };
             var text = Send(new QueryResult<List<Person>> { IsSuccess = true, Value = new List<Person> { new Person { Name = separators }, fromJs } });
 
             Assert.Equal(new[] { separators, separators }, Read<List<Person>>(text).Value!.Select(x => x.Name));

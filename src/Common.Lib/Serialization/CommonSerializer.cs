@@ -7,7 +7,7 @@ namespace Common.Lib.Serialization
         /*a result with no entities: header I and M, empty body*/
         public static string SerializeAction(QueryResult queryResult)
         {
-            return QueryResultSerializer.EncodeTo64("I¬" + queryResult.IsSuccess.ToString() + "|M¬" + queryResult.Message + QueryResultSerializer.QueryResultSeparator + "··}");
+            return QueryResultSerializer.EncodeTo64("I¬" + queryResult.IsSuccess.ToString() + "|M¬" + QueryResultSerializer.AdaptValue(queryResult.Message) + QueryResultSerializer.QueryResultSeparator + "··}");
         }
     }
 }

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Common.Lib.Serialization
 {
@@ -234,13 +235,9 @@ namespace Common.Lib.Serialization
 
         public static string ReplaceWildcards(string value)
         {
-            foreach (var wildcard in Wildcards)
-            {
-                if (value.Contains(WildcardsJs[wildcard.Key])) value = value.Replace(WildcardsJs[wildcard.Key], wildcard.Key);
-                if (value.Contains(wildcard.Value)) value = value.Replace(wildcard.Value, wildcard.Key);
-            }
-
-            return value;
+            /*left to right, the JS wildcard before the plain one it holds, so that adjacent wildcards are not misread*/
+            var wildcards = WildcardsJs.Concat(Wildcards).ToList();
+            return Regex.Replace(value, string.Join("|", wildcards.Select(x => Regex.Escape(x.Value))), x => wildcards.First(w => w.Value == x.Value).Key);
         }
 
         public static string EncodeTo64(byte[] toEncode)
@@ -283,7 +280,7 @@ namespace Common.Lib.Serialization
             if (QueryResult != null)
             {
                 var traceString = QueryResult.Trace == null ? string.Empty : "|T¬" + QueryResult.Trace?.ToString();
-                sb.Append("I¬" + QueryResult.IsSuccess.ToString() + "|M¬" + QueryResult.Message + "|P¬" + QueryResult.AvailablePages.ToString() + traceString);
+                sb.Append("I¬" + QueryResult.IsSuccess.ToString() + "|M¬" + AdaptValue(QueryResult.Message) + "|P¬" + QueryResult.AvailablePages.ToString() + traceString);
                 sb.Append(QueryResultSeparator);
             }
 
@@ -426,7 +423,8 @@ namespace Common.Lib.Serialization
                 var header = mainNodes[0].Split(FieldSeparator);
 
                 qr.IsSuccess = header[0] == "I¬True";
-                qr.Message = header[1].Split('¬')[1];
+                qr.Message = ReplaceWildcards(header[1].Split('¬')[1]);
+                if (header.Length > 2) qr.AvailablePages = int.Parse(header[2].Split('¬')[1]);
                 if (header.Length == 4)
                 {
                     var traceObject = header[3].Split('¬');
@@ -438,7 +436,7 @@ namespace Common.Lib.Serialization
                 //referenced image
                 if (typeof(T) == typeof(ReferencedImageData))
                 {
-                    if (nodesData.Length > 0)
+                    if (nodesData[2] != "}")
                     {
                         var secondaryNodesData = nodesData[2].Split(FieldSeparator);
                         qr.Value = ReferencedImageData.FromString(secondaryNodesData[0].Replace("}", string.Empty)) as T;
@@ -449,7 +447,7 @@ namespace Common.Lib.Serialization
                 }
                 else if (typeof(T) == typeof(List<ReferencedImageData>))
                 {
-                    if (nodesData.Length > 0)
+                    if (nodesData[2] != "}")
                     {
                         var secondaryNodesData = nodesData[2].Split(FieldSeparator);
                         var ret = new List<ReferencedImageData>();
@@ -589,8 +587,8 @@ namespace Common.Lib.Serialization
             var headerMessage = header[1].Split('¬');
 
             queryResult.IsSuccess = header[0] == "I¬True";
-            queryResult.Message = headerMessage[1];
-            queryResult.AvailablePages = 0;
+            queryResult.Message = ReplaceWildcards(headerMessage[1]);
+            queryResult.AvailablePages = header.Length > 2 ? int.Parse(header[2].Split('¬')[1]) : 0;
             if (header.Length == 4)
             {
                 var headerTrace = header[3].Split('¬');
@@ -637,6 +635,8 @@ namespace Common.Lib.Serialization
 
                         var entity = entityConstructor();
                         entity.Deserialize(this, currEntityData);
+                        AllEntitiesByCode.Add(code, entity);
+                        AllEntitiesCodesById.Add(entity.Id, code);
                         list.Add(entity);
                         idx++;
                     }
@@ -644,6 +644,9 @@ namespace Common.Lib.Serialization
 
                 queryResult.MultiResultEntities.Add(typeName, list);
             }
+
+            foreach (var action in ChildrenAssignActions)
+                action();
 
             return queryResult;
         }

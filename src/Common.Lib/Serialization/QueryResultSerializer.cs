@@ -57,6 +57,9 @@ namespace Common.Lib.Serialization
                 {QueryResultSeparator,"$$$LL_A:V_E1$$$" },
                 {NodeSeparator,"$$$LL_A:V_E2$$$"}
         };
+        /*each wildcard, JS and plain, with its separator; the pattern tries the JS one first*/
+        private static Dictionary<string, string> SeparatorsByWildcard = WildcardsJs.Concat(Wildcards).ToDictionary(x => x.Value, x => x.Key);
+        private static Regex WildcardsPattern = new Regex(string.Join("|", WildcardsJs.Values.Concat(Wildcards.Values).Select(Regex.Escape)));
         private static bool _isComaFormatInit = false;
         private static bool _isComaUsedInDoubles = false;
         public static bool IsComaUsedInDoubles
@@ -236,8 +239,7 @@ namespace Common.Lib.Serialization
         public static string ReplaceWildcards(string value)
         {
             /*left to right, the JS wildcard before the plain one it holds, so that adjacent wildcards are not misread*/
-            var wildcards = WildcardsJs.Concat(Wildcards).ToList();
-            return Regex.Replace(value, string.Join("|", wildcards.Select(x => Regex.Escape(x.Value))), x => wildcards.First(w => w.Value == x.Value).Key);
+            return WildcardsPattern.Replace(value, x => SeparatorsByWildcard[x.Value]);
         }
 
         public static string EncodeTo64(byte[] toEncode)

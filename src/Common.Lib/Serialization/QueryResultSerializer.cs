@@ -410,7 +410,7 @@ namespace Common.Lib.Serialization
         {
             try
             {
-                if (input == "ScKsVHJ1ZXxNwqx7wrfCt30=")
+                if (input == DefaultQueryResultSuccess)
                 {
                     var type = typeof(T);
                     return new QueryResult<T> { IsSuccess = true, Message = string.Empty, Value = MetadataHandler.ModelsByListType.ContainsKey(type) ? ((T)MetadataHandler.ModelsByListType[type].ListConstructor()) : default(T) };
@@ -425,11 +425,11 @@ namespace Common.Lib.Serialization
                 var header = mainNodes[0].Split(FieldSeparator);
 
                 qr.IsSuccess = header[0] == "I¬True";
-                qr.Message = ReplaceWildcards(header[1].Split('¬')[1]);
-                if (header.Length > 2) qr.AvailablePages = int.Parse(header[2].Split('¬')[1]);
+                qr.Message = ReplaceWildcards(header[1].Split(ValueSeparator)[1]);
+                if (header.Length > 2) qr.AvailablePages = int.Parse(header[2].Split(ValueSeparator)[1]);
                 if (header.Length == 4)
                 {
-                    var traceObject = header[3].Split('¬');
+                    var traceObject = header[3].Split(ValueSeparator);
                     qr.Trace = Common.Lib.Infrastructure.Log.OperationInfo.FromString(traceObject[1]);
                 }
 
@@ -586,14 +586,14 @@ namespace Common.Lib.Serialization
             var header = mainNodes[0].Split(FieldSeparator);
 
             int idx = 0;
-            var headerMessage = header[1].Split('¬');
+            var headerMessage = header[1].Split(ValueSeparator);
 
             queryResult.IsSuccess = header[0] == "I¬True";
             queryResult.Message = ReplaceWildcards(headerMessage[1]);
-            queryResult.AvailablePages = header.Length > 2 ? int.Parse(header[2].Split('¬')[1]) : 0;
+            queryResult.AvailablePages = header.Length > 2 ? int.Parse(header[2].Split(ValueSeparator)[1]) : 0;
             if (header.Length == 4)
             {
-                var headerTrace = header[3].Split('¬');
+                var headerTrace = header[3].Split(ValueSeparator);
                 queryResult.Trace = Common.Lib.Infrastructure.Log.OperationInfo.FromString(headerTrace[1]);
             }
 
@@ -763,7 +763,7 @@ namespace Common.Lib.Serialization
             var codesList = new List<int>();
             if (data.Length > 0)
             {
-                var codesAsString = data.Split(',');
+                var codesAsString = data.Split(IdArraySeparator);
                 foreach (var code in codesAsString)
                     codesList.Add(int.Parse(code));
             }

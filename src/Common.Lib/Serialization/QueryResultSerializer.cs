@@ -197,9 +197,7 @@ namespace Common.Lib.Serialization
 
             else if (value is double)
             {
-                var doubleText = IsComaUsedInDoubles ? value.ToString().Replace(",", ".") : value.ToString();
-
-                return doubleText;
+                return IsComaUsedInDoubles ? value.ToString().Replace(",", ".") : value.ToString();
             }
 
             else if (value is string)
@@ -244,15 +242,13 @@ namespace Common.Lib.Serialization
 
         public static string EncodeTo64(byte[] toEncode)
         {
-            string returnValue = System.Convert.ToBase64String(toEncode);
-            return returnValue;
+            return System.Convert.ToBase64String(toEncode);
         }
 
         public static string EncodeTo64(string toEncode)
         {
             byte[] toEncodeAsBytes = Encoder.GetBytes(toEncode);
-            string returnValue = System.Convert.ToBase64String(toEncodeAsBytes);
-            return returnValue;
+            return System.Convert.ToBase64String(toEncodeAsBytes);
         }
 
         public static string DecodeFrom64(string encodedData)
@@ -260,19 +256,13 @@ namespace Common.Lib.Serialization
             if (encodedData[0] == '{' || encodedData[1] == '¬')
                 return encodedData;
 
-            byte[] encodedDataAsBytes = null;
-
-            encodedDataAsBytes = System.Convert.FromBase64String(encodedData);
-            string returnValue =
-               Encoder.GetString(encodedDataAsBytes, 0, encodedDataAsBytes.Length);
-
-            return returnValue;
+            byte[] encodedDataAsBytes = System.Convert.FromBase64String(encodedData);
+            return Encoder.GetString(encodedDataAsBytes, 0, encodedDataAsBytes.Length);
         }
 
         public static byte[] DecodeFrom64ToByteArray(string encodedData)
         {
-            byte[] encodedDataAsBytes = System.Convert.FromBase64String(encodedData);
-            return encodedDataAsBytes;
+            return System.Convert.FromBase64String(encodedData);
         }
 
         public override string ToString()
@@ -320,14 +310,12 @@ namespace Common.Lib.Serialization
                 sb.Append(string.Join(FieldSeparator, ReferencedImagesData.Values.Select(x => x.ToString())));
             }
             sb.Append("}");
-            var returnValue = sb.ToString();
-            return returnValue;
+            return sb.ToString();
         }
 
         public string ToStringEncoded()
         {
-            var returnValue = ToString();
-            return returnValue;
+            return ToString();
         }
 
         public void Dispose()
@@ -391,9 +379,8 @@ namespace Common.Lib.Serialization
 
             //children entities
 
-            foreach (var child in ChildrenDataList)
+            foreach (var cd in ChildrenDataList)
             {
-                var cd = child;
                 var ids = new List<int>();
 
                 foreach (var cd_id in cd.Ids)
@@ -479,7 +466,7 @@ namespace Common.Lib.Serialization
                 /*empty result*/
                 if (inputString.EndsWith("{··}"))
                 {
-                    qr.Value = new T() as System.Collections.IEnumerable is System.Collections.IEnumerable ? (T)(object)new T() : default(T);
+                    qr.Value = new T() is System.Collections.IEnumerable ? new T() : default(T);
                     return qr;
                 }
 

@@ -116,7 +116,7 @@ namespace Common.Lib.Serialization
 
         private List<Action> ChildrenAssignActions { get; set; } = new List<Action>();
 
-        private int SecondayNodeCode = 0;
+        private int SecondaryNodeCode = 0;
 
         public QueryResultSerializer()
         {
@@ -346,9 +346,9 @@ namespace Common.Lib.Serialization
                     if (objectList.Count > 0)
                     {
                         var includeChildren = false;
-                        var test = objectList[0] as Entity;
-                        if (test != null)
-                            includeChildren = queryResult.TypeIncludeChildren(test.TypeName);
+                        var firstEntity = objectList[0] as Entity;
+                        if (firstEntity != null)
+                            includeChildren = queryResult.TypeIncludeChildren(firstEntity.TypeName);
 
                         foreach (var item in objectList)
                         {
@@ -379,17 +379,17 @@ namespace Common.Lib.Serialization
 
             //children entities
 
-            foreach (var cd in ChildrenDataList)
+            foreach (var childData in ChildrenDataList)
             {
                 var ids = new List<int>();
 
-                foreach (var cd_id in cd.Ids)
+                foreach (var childId in childData.Ids)
                 {
-                    ids.Add(AllEntitiesCodesById[cd_id]);
+                    ids.Add(AllEntitiesCodesById[childId]);
                 }
 
-                var childrenData = GetPairValue(cd.MetadataId.ToString(), ids);
-                MainNodes[cd.ParentType][cd.ParentId].Add(childrenData);
+                var childrenData = GetPairValue(childData.MetadataId.ToString(), ids);
+                MainNodes[childData.ParentType][childData.ParentId].Add(childrenData);
             }
         }
 
@@ -427,8 +427,8 @@ namespace Common.Lib.Serialization
                 {
                     if (nodesData[2] != "}")
                     {
-                        var secondaryNodesData = nodesData[2].Split(FieldSeparator);
-                        qr.Value = ReferencedImageData.FromString(secondaryNodesData[0].Replace("}", string.Empty)) as T;
+                        var imagesData = nodesData[2].Split(FieldSeparator);
+                        qr.Value = ReferencedImageData.FromString(imagesData[0].Replace("}", string.Empty)) as T;
 
                     }
                     else qr.Value = null;
@@ -438,9 +438,9 @@ namespace Common.Lib.Serialization
                 {
                     if (nodesData[2] != "}")
                     {
-                        var secondaryNodesData = nodesData[2].Split(FieldSeparator);
+                        var imagesData = nodesData[2].Split(FieldSeparator);
                         var ret = new List<ReferencedImageData>();
-                        foreach (var currRef in secondaryNodesData)
+                        foreach (var currRef in imagesData)
                         {
                             ret.Add(ReferencedImageData.FromString(currRef.Replace("}", string.Empty)));
                         }
